@@ -109,7 +109,7 @@ namespace Welririx.CDR.BatchProcesses
 		    // Non-components are named by ToString, so a null entity throws.
 		    var objName = component != null ? component.MonikerName : objectEntity.ToString();
 
-			return Save(accountKey, description, (object)objName, processKey, user, processType, scheduleKey);
+			return UserExceptionService.Save(accountKey, description, objName, processKey, user, processType, scheduleKey);
 		}
 
 		public static Result Save(int accountKey, Result badResult, object objectEntity, int processKey,

@@ -56,7 +56,8 @@ namespace Welririx.CDR.BatchProcesses.Journal
             FiscalService = new FiscalService(GetAccessUser());
             BudgetNumberService = new BudgetNumberService(GetAccessUser());
             // Reading JournalSetups here loads the setups once, before any task is created, using
-            // DefaultContext.User; DefaultContext is assigned only after that read.
+            // DefaultContext.User: a context of the current user stands until the full one is assigned.
+            DefaultContext = new JournalsContext();
             DefaultContext = new JournalsContext(Welririx.Core.Security.UserSecurityService.CurrentUser, null, JournalSetups,
                 FiscalService, BudgetNumberService, TransactionManager);
         }
@@ -219,8 +220,9 @@ namespace Welririx.CDR.BatchProcesses.Journal
         {
             CreateJournalsTask task = e.Task as CreateJournalsTask;
 
-            // Journal generation has finished. Now create the transactions that need to be updated.
-            if (task != null && task.Journals.Count > 0)
+            // Journal generation has finished. Now create the transactions that need to be updated;
+            // a failed task staged no journals, so its transactions keep NEEDSJOURNAL.
+            if (task != null && task.LastInvocationResult.IsSuccess && task.Journals.Count > 0)
             {
                 IEnumerable<IJournal> journals = task.Journals.Cast<IJournal>();
                 int journalCount = journals.Count();
