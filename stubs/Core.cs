@@ -65,7 +65,7 @@ namespace Welririx.Core
         /// <summary>
         /// The most serious severity of the messages.
         /// </summary>
-        public ResultSeverity Severity => _messages.Select(m => m.Severity).DefaultIfEmpty(ResultSeverity.Success).Max();
+        private ResultSeverity Severity => _messages.Select(m => m.Severity).DefaultIfEmpty(ResultSeverity.Success).Max();
 
         public bool HasFailed => Severity >= ResultSeverity.Error;
 
@@ -124,12 +124,7 @@ namespace Welririx.Core
     /// </summary>
     public class ResultException : Exception
     {
-        public ResultException(Result result) : base(result.ToString())
-        {
-            Result = result;
-        }
-
-        public Result Result { get; }
+        public ResultException(Result result) : base(result.ToString()) { }
     }
 
     /// <summary>

@@ -1,4 +1,5 @@
 using System;
+using System.Text;
 using Welririx.Core;
 using Welririx.Core.BatchProcessing;
 using Welririx.Core.Security;
@@ -18,13 +19,13 @@ namespace Welririx.CDR.BatchProcesses.Tests
             journal.TransactionNumber = 42;
 
             CdrBatchProcessLog.Publish(journal, "component " + marker);
-            CdrBatchProcessLog.Publish(new Uri("http://source/"), new Result(7L, ResultSeverity.Error, "result " + marker));
+            CdrBatchProcessLog.Publish(new StringBuilder("source"), new Result(7L, ResultSeverity.Error, "result " + marker));
             CdrBatchProcessLog.Publish("Caller", new Result(8L, ResultSeverity.Warning, "caller result " + marker));
             CdrBatchProcessLog.Publish("Caller", "text " + marker);
 
             var log = TestDatabase.RunLog();
             Assert.Contains(" <Journal 42>: component " + marker, log);
-            Assert.Contains(" <http://source/>: Error 7: result " + marker, log);
+            Assert.Contains(" <source>: Error 7: result " + marker, log);
             Assert.Contains(" <Caller>: Warning 8: caller result " + marker, log);
             Assert.Contains(" <Caller>: text " + marker, log);
         }

@@ -62,7 +62,6 @@ namespace Welririx.CDR.BatchProcesses.Tests
         /// <summary>
         /// All that the run log holds, rolled files included.
         /// </summary>
-        public static string RunLog() => string.Concat(Directory.GetFiles(_folder, "CdrJournalRunEvents.txt*")
-            .OrderBy(f => f.Length).ThenBy(f => f).Reverse().Select(File.ReadAllText));
+        public static string RunLog() => string.Concat(Directory.GetFiles(_folder, "CdrJournalRunEvents.txt*").Select(File.ReadAllText));
     }
 }
