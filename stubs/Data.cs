@@ -407,13 +407,14 @@ namespace Welririx.Core.Data.StmtHandler.SqlBuilder
         public override Result Execute(bool stopOnFailure, ref int rowsAffected)
         {
             var values = new List<(string, object)>();
-            var conditions = Where.Values.Select(w => w.Key + " IN (" + string.Join(", ", w.Value.Select(v =>
+            var conditions = new List<string>();
+            foreach (var where in Where.Values)
             {
-                values.Add(("@w" + values.Count, v));
-                return "@w" + (values.Count - 1);
-            })) + ")").DefaultIfEmpty("0 = 1");
+                values.AddRange(where.Value.Select((value, i) => ("@" + where.Key + i, value)));
+                conditions.Add(where.Key + " IN (" + string.Join(", ", where.Value.Select((value, i) => "@" + where.Key + i)) + ")");
+            }
             var sql = "UPDATE " + Table + " SET " + string.Join(", ", _literals.Select(l => l.Key + " = " + l.Value)) +
-                " WHERE " + string.Join(" AND ", conditions);
+                " WHERE " + string.Join(" AND ", conditions.DefaultIfEmpty("0 = 1"));
             try
             {
                 rowsAffected += Provider.NonQuery(sql, values);
