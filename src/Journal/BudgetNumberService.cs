@@ -1,6 +1,7 @@
 #region Using Directives
 
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using Welririx.Core.AccessControl;
 using Welririx.Resources;
@@ -21,9 +22,10 @@ namespace Welririx.CDR.BatchProcesses.Journal
         private IAccessUser _user;
         /// <summary>
         /// The cache is keyed by the code exactly as passed in, untrimmed, while the lookup at load
-        /// time uses the trimmed code, so " A1" and "A1" load and cache separately.
+        /// time uses the trimmed code, so " A1" and "A1" load and cache separately. Concurrent, as the
+        /// unlocked reads run beside an add made under the lock.
         /// </summary>
-        private IDictionary<string, IBudgetNumber> _budgetNumbers = new Dictionary<string, IBudgetNumber>();
+        private IDictionary<string, IBudgetNumber> _budgetNumbers = new ConcurrentDictionary<string, IBudgetNumber>();
 
         #endregion
 
@@ -94,14 +96,15 @@ namespace Welririx.CDR.BatchProcesses.Journal
             }
             catch (Exception ex)
             {
-                // Any exception, including one from Assert, leaves budgetNumber null rather than
-                // propagating.
+                // Any exception, including one from Assert, is thrown on with the code, so a failed
+                // load is not taken for an unknown code.
                 budgetNumber = null;
                 r += new Result(0L,
                         ResultSeverity.Error,
                         "CreateJournalsTask: ProcessJournalTransaction - "
                         + "GetBudgetNumberForCode failed for BudgetNumberCode -'"
                         + budgetNumberCode.ToString() + "'", ex);
+                throw new ResultException(r);
             }
         }
         #endregion

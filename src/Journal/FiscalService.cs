@@ -1,6 +1,7 @@
 #region Using Directives
 
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using Welririx.Core.AccessControl;
 using Welririx.Resources;
@@ -20,9 +21,10 @@ namespace Welririx.CDR.BatchProcesses.Journal
         private IAccessUser _user;
         /// <summary>
         /// Keyed by the full DateTime, time included, so two times on the same day are looked up
-        /// and cached separately. Each value is {fiscalYear, accountingPeriod}.
+        /// and cached separately. Each value is {fiscalYear, accountingPeriod}. Concurrent, as the
+        /// unlocked reads run beside an add made under the lock.
         /// </summary>
-        private IDictionary<DateTime, int[]> _periods = new Dictionary<DateTime, int[]>();
+        private IDictionary<DateTime, int[]> _periods = new ConcurrentDictionary<DateTime, int[]>();
 
         #endregion
 

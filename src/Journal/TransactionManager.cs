@@ -16,6 +16,8 @@ namespace Welririx.CDR.BatchProcesses.Journal
 
 		private StaticFreeformPager _acctTranPager;
 
+		private readonly object _pagerSync = new object();
+
 		private readonly int _batchSize;
 
 		public TransactionManager(int batchSize)
@@ -48,9 +50,13 @@ namespace Welririx.CDR.BatchProcesses.Journal
 		/// </summary>
 		private DataTable GetAccountTransactions(int batchSize)
 		{
-            if (_acctTranPager == null)
+            // Created under a lock so concurrent first callers share one pager.
+            lock (_pagerSync)
             {
-                _acctTranPager = CreatePagerForAccountTran(batchSize);
+                if (_acctTranPager == null)
+                {
+                    _acctTranPager = CreatePagerForAccountTran(batchSize);
+                }
             }
             // Serialises paging so two callers never receive the same page.
             lock (_acctTranPager.SyncLock)

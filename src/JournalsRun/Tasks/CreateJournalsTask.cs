@@ -123,6 +123,8 @@ namespace Welririx.CDR.BatchProcesses.JournalsRun.Tasks
                             DateTime.Now);
 
 					result = Journals.Add(journal);
+					if (result.HasFailed)
+						break;
 				}
 				catch (Exception ex)
 				{
