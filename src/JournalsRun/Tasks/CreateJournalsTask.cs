@@ -272,8 +272,8 @@ namespace Welririx.CDR.BatchProcesses.JournalsRun.Tasks
             // 1 the debit handler, column 2 the fee transaction type; the first matching row wins.
             for (var i = 0; i < Context.JournalSetups.GetLength(0); i++)
             {
-                var eventhandler = Context.JournalSetups[i, 2];
-                if ((CDRFeeTransactionType)eventhandler == feeTranType)
+                var setupFeeTranType = Context.JournalSetups[i, 2];
+                if ((CDRFeeTransactionType)setupFeeTranType == feeTranType)
                 {
                     credithandler = Context.JournalSetups[i, 0] as IEventHandler;
                     debithandler = Context.JournalSetups[i, 1] as IEventHandler;
