@@ -82,19 +82,17 @@ namespace Welririx.CDR.BatchProcesses
 			// With no directory, the logger is returned without a file appender or level change.
 			if (directory != null)
 			{
-				{
-					fileAppender.FileName = Path.Combine(directory.FullName, fileName);
-					// Rolls the file every minute.
-					fileAppender.RollingStyle = RollingFileAppender.RollingMode.Minute;
-					fileAppender.Layout = new ResultLayout(); ;
+				fileAppender.FileName = Path.Combine(directory.FullName, fileName);
+				// Rolls the file every minute.
+				fileAppender.RollingStyle = RollingFileAppender.RollingMode.Minute;
+				fileAppender.Layout = new ResultLayout();
 
-					// Assumes the logger service returns a DefaultLogger; any other logger type
-					// throws here.
-					var logger = (DefaultLogger) result.Logger;
-					logger.LogLevel = Result.GetLevel(ServerApplication.SysConfig.LogMinSeverity);
+				// Assumes the logger service returns a DefaultLogger; any other logger type
+				// throws here.
+				var logger = (DefaultLogger) result.Logger;
+				logger.LogLevel = Result.GetLevel(ServerApplication.SysConfig.LogMinSeverity);
 
-					logger.AddAppender(fileAppender);
-				}
+				logger.AddAppender(fileAppender);
 			}
 			return result;
 		}
@@ -119,14 +117,14 @@ namespace Welririx.CDR.BatchProcesses
 
 			var objName = component != null ? component.MonikerName : objectEntity.ToString();
 
-			return Save(accountKey, Converter.ResultToString(badResult), (object)objName, processKey, user, processType,
+			return Save(accountKey, Converter.ResultToString(badResult), objName, processKey, user, processType,
 				scheduleKey);
 		}
 
 		public static Result Save(int accountKey, Result badResult, string objectName, int processKey, IAccessUser user,
 			UserExceptionProcessType processType, int scheduleKey)
 		{
-			return Save(accountKey, Converter.ResultToString(badResult), (object)objectName, processKey, user, processType,
+			return Save(accountKey, Converter.ResultToString(badResult), objectName, processKey, user, processType,
 				scheduleKey);
 		}
 
