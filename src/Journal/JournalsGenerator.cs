@@ -225,8 +225,7 @@ namespace Welririx.CDR.BatchProcesses.Journal
             if (task != null && task.LastInvocationResult.IsSuccess && task.Journals.Count > 0)
             {
                 IEnumerable<IJournal> journals = task.Journals.Cast<IJournal>();
-                int journalCount = journals.Count();
-                if (journalCount > 0)
+                if (journals.Count() > 0)
                 {
                     // The highest transaction number in the batch labels the log messages; it is
                     // not a stored batch identifier.
