@@ -225,7 +225,8 @@ namespace Welririx.CDR.BatchProcesses.Journal
             if (task != null && task.LastInvocationResult.IsSuccess && task.Journals.Count > 0)
             {
                 IEnumerable<IJournal> journals = task.Journals.Cast<IJournal>();
-                if (journals.Count() > 0)
+                int journalCount = journals.Count();
+                if (journalCount > 0)
                 {
                     // The highest transaction number in the batch labels the log messages; it is
                     // not a stored batch identifier.
@@ -242,7 +243,7 @@ namespace Welririx.CDR.BatchProcesses.Journal
                     ExecuteBuilders(maxBatchId, builders.Cast<TableInfoSqlBuilder>()).Assert();
 
                     // Interlocked because tasks finish on parallel workers.
-                    Interlocked.Add(ref _accountTranJournalCount, journals.Count());
+                    Interlocked.Add(ref _accountTranJournalCount, journalCount);
                 }
 
             }
